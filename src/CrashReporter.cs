@@ -12,7 +12,7 @@ namespace VelteDor.Launcher;
 /// </summary>
 public static class CrashReporter
 {
-    private const string Endpoint = "https://game-auth.example/api/crash-report";
+    private static readonly string Endpoint = Environment.GetEnvironmentVariable("ZEROG_CRASH_URL") ?? "https://game-auth.example/api/crash-report";
 
     /// <summary>The tail of the log that travels with a report. Past this, bigger is not better.</summary>
     private const int MaxLogChars = 120 * 1024;

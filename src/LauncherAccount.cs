@@ -15,7 +15,7 @@ namespace VelteDor.Launcher;
 public sealed class LauncherAccount
 {
     // The account service's origin.
-    private const string BaseUrl = "https://accounts.example";
+    private static readonly string BaseUrl = Environment.GetEnvironmentVariable("ZEROG_ACCOUNTS_URL") ?? "https://accounts.example";
 
     /// <summary>
     /// Case-insensitive reading lets the service's camelCase fields fill the PascalCase properties;

@@ -115,7 +115,7 @@ public sealed class NatPmpClient
         return true;
     }
 
-    /// <summary>Remove our mapping. Best-effort, called on shutdown.</summary>
+    /// <summary>Remove our mapping. Best-effort, called when hosting is turned off.</summary>
     public bool TryUnmap(int port, bool tcp, out string error)
     {
         error = string.Empty;

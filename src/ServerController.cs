@@ -717,7 +717,7 @@ public sealed class ServerController
         _heartbeat?.Dispose();
         // First tick after 30 s, then every 30 s. The callback runs on a thread-pool thread, so
         // Say may be raised off the UI thread.
-        _heartbeat = new System.Threading.Timer(_ =>
+        _heartbeat = new System.Threading.Timer(__ =>
         {
             try
             {
