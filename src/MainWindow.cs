@@ -57,11 +57,13 @@ public sealed class MainWindow : Form
         _hosting.SetBounds(12, 186, 160, 24);
         _hosting.Click += (_, _) => ToggleHosting();
         _needsPrepare.Add(_hosting);
-        _needsPrepare.Add(AddButton("Check connection", 180, 184, () => Run(() =>
+        var check = AddButton("Check connection", 180, 184, () => Run(() =>
         {
             HostingSetup.Print(_controller.Diagnose());
             return null;
-        })));
+        }));
+        check.Width = 140;
+        _needsPrepare.Add(check);
 
         _admin = AddField("Admin account", 12, 220, _controller.AdminAccount);
         AddButton("Set admin", 330, 236, () => { _controller.SetAdminAccount(_admin.Text); RefreshStatus(); });

@@ -13,7 +13,8 @@ CREATE TABLE "Accounts" (
 
 CREATE TABLE "ItemDefinitions" (
     "ItemDefinitionId" integer PRIMARY KEY,
-    "Name"             text NOT NULL
+    "Name"             text NOT NULL,
+    "Rarity"           integer NOT NULL DEFAULT 0
 );
 
 CREATE TABLE "StorageContainers" (
