@@ -14,7 +14,8 @@ exe="0GNA Server Launcher.exe"
 installed="$folder/Zero G Nova Adventure Server"
 
 dotnet build -c Release "$here/../src" -v q -nologo
-"$here/testnet.sh" up
+# A running test network is kept, so the join-code service still knows this server after a relaunch.
+[ -n "$(ip netns pids vd-net 2>/dev/null)" ] || "$here/testnet.sh" up
 id velte >/dev/null 2>&1 || useradd -m velte
 # Debian's PostgreSQL keeps its socket lock in /var/run/postgresql, which its group may write.
 usermod -aG postgres velte
