@@ -273,15 +273,13 @@ public sealed class HostingSetup
 
     public bool Close(int port, out string note)
     {
-        // A NAT-PMP mapping from Open goes too; the router answers whether or not it held one.
-        var unmapped = new NatPmpClient().TryUnmap(port, tcp: true, out _);
-
         // Discovery found by an earlier call is reused; when discovery fails here, its error
-        // becomes the note.
+        // becomes the note, unless the router takes back the mapping Open made through NAT-PMP.
         if (!_upnp.IsDiscovered && !_upnp.Discover(out note, 4))
         {
-            if (unmapped) note = $"The router no longer forwards port {port} (NAT-PMP).";
-            return unmapped;
+            if (!new NatPmpClient().TryUnmap(port, tcp: true, out _)) return false;
+            note = $"The router no longer forwards port {port} (NAT-PMP).";
+            return true;
         }
 
         var ok = _upnp.DeletePortMapping(port, out var error);

@@ -23,10 +23,12 @@ internal static class Shims
     {
         /// <summary>
         /// The launcher's own exe. Mono answers Polyfill's version with its own binary, so the
-        /// entry assembly's location is used instead.
+        /// entry assembly's location is used; a domain with no entry assembly gets the process's.
         /// </summary>
         public static string? ProcessPath =>
-            Assembly.GetEntryAssembly()?.Location is { Length: > 0 } location ? location : null;
+            Assembly.GetEntryAssembly()?.Location is { Length: > 0 } location
+                ? location
+                : System.Diagnostics.Process.GetCurrentProcess().MainModule?.FileName;
     }
 
     extension(Application)

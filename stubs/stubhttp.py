@@ -9,13 +9,23 @@ def serve(name, host, port, routes):
             route = routes.get((method, self.path.split("?")[0]))
             if route is None:
                 return self.reply(404, {"error": "no such endpoint"})
-            length = int(self.headers.get("Content-Length") or 0)
-            raw = self.rfile.read(length) if length else b""
+            raw = self.body()
             try:
                 body = json.loads(raw) if raw else {}
             except ValueError:
                 return self.reply(400, {"error": "the request was not JSON"})
             self.reply(*route(body, self.client_address[0]))
+
+        def body(self):
+            if self.headers.get("Transfer-Encoding", "").lower() != "chunked":
+                return self.rfile.read(int(self.headers.get("Content-Length") or 0))
+            data = b""
+            while True:
+                size = int(self.rfile.readline().split(b";")[0], 16)
+                data += self.rfile.read(size)
+                self.rfile.readline()
+                if size == 0:
+                    return data
 
         def reply(self, status, obj):
             data = json.dumps(obj).encode()
