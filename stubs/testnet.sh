@@ -26,6 +26,7 @@ up() {
     down
     mkdir -p "$run"
     chmod 1777 "$run"
+    rm -f "$run/crash-reports.jsonl" "$run/upnp-off"
     ip netns add vd-lan; ip netns add vd-router; ip netns add vd-net
     ip link add lan0 netns vd-lan type veth peer name rlan netns vd-router
     ip link add rwan netns vd-router type veth peer name net0 netns vd-net
