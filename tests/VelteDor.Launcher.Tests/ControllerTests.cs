@@ -134,6 +134,7 @@ public sealed class ControllerTests(ControllerFixture fixture)
             Controller.DisableHosting();
         }
         Assert.Null(Controller.JoinCode);
+        Assert.True(fixture.Saw($"The router no longer forwards port {Controller.GatewayPort}."));
     }
 
     private static List<JsonElement> PublicList()
