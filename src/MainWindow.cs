@@ -43,10 +43,10 @@ public sealed class MainWindow : Form
 
         _start = AddButton("Start", 12, 12, () => Run(() => _controller.Start(out var e) ? null : e));
         _stop = AddButton("Stop", 118, 12, () => Run(() => { _controller.Stop(); return null; }));
-        AddButton("Players", 224, 12, ShowPlayers);
-        AddButton("Wipe world", 330, 12, WipeWorld);
+        var players = AddButton("Players", 224, 12, ShowPlayers);
+        var wipe = AddButton("Wipe world", 330, 12, WipeWorld);
         _signIn = AddButton("Sign in", 436, 12, SignInOrOut);
-        _needsPrepare.AddRange([_start, _stop, Controls[2], Controls[3]]);
+        _needsPrepare.AddRange([_start, _stop, players, wipe]);
 
         _settings.SetBounds(12, 50, 876, 18);
         _settings.ForeColor = Muted;

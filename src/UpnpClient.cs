@@ -70,7 +70,7 @@ public sealed class UpnpClient
         var reply = Call("AddPortMapping",
             $"<NewRemoteHost></NewRemoteHost><NewExternalPort>{port}</NewExternalPort><NewProtocol>TCP</NewProtocol>" +
             $"<NewInternalPort>{port}</NewInternalPort><NewInternalClient>{lan}</NewInternalClient><NewEnabled>1</NewEnabled>" +
-            $"<NewPortMappingDescription>{SecurityElement(description)}</NewPortMappingDescription><NewLeaseDuration>0</NewLeaseDuration>",
+            $"<NewPortMappingDescription>{System.Security.SecurityElement.Escape(description)}</NewPortMappingDescription><NewLeaseDuration>0</NewLeaseDuration>",
             out error);
         return reply != null;
     }
@@ -160,6 +160,4 @@ public sealed class UpnpClient
         socket.Connect(new Uri(_controlUrl!).Host, 1900);
         return ((IPEndPoint)socket.LocalEndPoint!).Address.ToString();
     }
-
-    private static string SecurityElement(string text) => System.Security.SecurityElement.Escape(text) ?? string.Empty;
 }
