@@ -269,7 +269,6 @@ internal sealed class InstallLocationDialog : Form
             FlatStyle = FlatStyle.Flat,
             BackColor = Color.FromArgb(59, 130, 246),
             ForeColor = Color.White,
-            DialogResult = DialogResult.OK,
         };
         install.FlatAppearance.BorderSize = 0;
 
@@ -293,10 +292,11 @@ internal sealed class InstallLocationDialog : Form
             {
                 MessageBox.Show(this, "That is not a folder path this can use.", "Choose a folder",
                     MessageBoxButtons.OK, MessageBoxIcon.Information);
-                // Setting None cancels the OK result the button carries, so the dialog stays open
-                // for another try.
-                DialogResult = DialogResult.None;
+                // The button carries no result of its own - Mono would close the form with it before
+                // this handler runs - so a refusal leaves the dialog open for another try.
+                return;
             }
+            DialogResult = DialogResult.OK;
         };
 
         AcceptButton = install;

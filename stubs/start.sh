@@ -34,9 +34,9 @@ chown -R velte "$folder"
 
 if [ -z "${DISPLAY:-}" ]; then
     export DISPLAY=:77
-    if ! kill -0 "$(tr -d ' ' < /tmp/.X77-lock 2>/dev/null)" 2>/dev/null; then
+    if ! kill -0 "$(tr -d ' ' 2>/dev/null < /tmp/.X77-lock)" 2>/dev/null; then
         ip netns exec vd-lan Xvfb :77 -screen 0 1280x900x24 -nolisten tcp > /tmp/velte-testnet/xvfb.log 2>&1 &
-        for _ in $(seq 100); do [ -S /tmp/.X11-unix/X77 ] && kill -0 "$(tr -d ' ' < /tmp/.X77-lock 2>/dev/null)" 2>/dev/null && break; sleep 0.1; done
+        for _ in $(seq 100); do [ -S /tmp/.X11-unix/X77 ] && kill -0 "$(tr -d ' ' 2>/dev/null < /tmp/.X77-lock)" 2>/dev/null && break; sleep 0.1; done
     fi
 fi
 echo "starting the launcher in $PWD (display $DISPLAY)"

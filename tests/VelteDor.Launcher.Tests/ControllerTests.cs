@@ -65,6 +65,23 @@ public sealed class ControllerTests(ControllerFixture fixture)
 
         Controller.Stop();
         Assert.False(Controller.IsRunning);
+
+        // A gateway gone within the first moment has its lines passed on before the error returns.
+        var gateway = File.ReadAllBytes(fixture.Paths.GatewayExe);
+        var lines = new List<string>();
+        try
+        {
+            File.WriteAllText(fixture.Paths.GatewayExe, "#!/bin/sh\necho 'gateway: cannot read settings' >&2\nexit 3\n");
+            // A slow reader, as writing each line to the log file is, must not lose the race.
+            var supervisor = new ProcessSupervisor(fixture.Paths) { Output = line => { Thread.Sleep(100); lock (lines) lines.Add(line); } };
+            Assert.False(supervisor.StartGateway(out error));
+            Assert.Equal("The gateway stopped as soon as it started (exit code 3).", error);
+            lock (lines) Assert.Contains("gateway: cannot read settings", lines);
+        }
+        finally
+        {
+            File.WriteAllBytes(fixture.Paths.GatewayExe, gateway);
+        }
     }
 
     [Fact]
