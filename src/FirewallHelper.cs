@@ -47,7 +47,7 @@ public static class FirewallHelper
         // "verbose" prints one per field; the port line reads "LocalPort:   8123".
         return output.Contains("LocalPort:") &&
                output.Split('\n').Any(line => line.Contains("LocalPort", StringComparison.OrdinalIgnoreCase) &&
-                                              line.Contains(port.ToString()));
+                                              line.Split(':').Last().Trim() == port.ToString());
     }
 
     /// <summary>
@@ -78,13 +78,13 @@ public static class FirewallHelper
         // Both protocols share the one rule name, so the single delete above clears both and a
         // later call without UDP drops the UDP rule.
         if (udpPort > 0)
-            script += $" & netsh advfirewall firewall add rule name=\"{RuleName}\" dir=in action=allow " +
+            script += $" && netsh advfirewall firewall add rule name=\"{RuleName}\" dir=in action=allow " +
                       $"protocol=UDP localport={udpPort} profile=any";
 
         if (IsElevated())
         {
-            // Joined with "&", the exit code is that of the last add only, so a failed TCP add
-            // followed by a good UDP add still reads as success.
+            // The UDP add runs only after a good TCP add ("&&"), so a failed TCP add is the exit
+            // code seen here.
             var (code, output) = Run("cmd.exe", "/c " + script);
             if (code == 0) return true;
             error = "The firewall rule could not be added: " + output.Trim();
@@ -106,7 +106,8 @@ public static class FirewallHelper
             Run("cmd.exe", "/c " + script);
             return true;
         }
-        return RunElevated("cmd.exe", "/c " + script, out error);
+        // As above, a rule that is not there is no failure, so the delete's exit code is dropped.
+        return RunElevated("cmd.exe", "/c " + script + " & exit 0", out error);
     }
 
     /// <summary>

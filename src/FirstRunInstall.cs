@@ -138,6 +138,7 @@ public static class FirstRunInstall
             // already runs from is not treated as a copy onto itself.
             var alreadyInTarget = string.Equals(Path.GetFullPath(running), Path.GetFullPath(target),
                 StringComparison.OrdinalIgnoreCase);
+            var copied = false;
 
             if (!alreadyInTarget)
             {
@@ -148,6 +149,7 @@ public static class FirstRunInstall
                 try
                 {
                     File.Copy(running, target, overwrite: true);
+                    copied = true;
                 }
                 catch (Exception ex) when ((ex is IOException || ex is UnauthorizedAccessException) && targetExists)
                 {
@@ -165,8 +167,9 @@ public static class FirstRunInstall
             };
 
             // The argument is added only after a real copy; when the target is the running exe,
-            // the new copy would otherwise be told to delete itself.
-            if (!alreadyInTarget)
+            // the new copy would otherwise be told to delete itself, and when the copy failed, the
+            // older copy started would delete this one.
+            if (copied)
             {
                 // Tells the new copy which one it was started from, so it can clean that one up.
                 start.ArgumentList.Add(InstalledFromArgument);

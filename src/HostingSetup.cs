@@ -49,9 +49,9 @@ public sealed class HostingSetup
         var rendezvous = Rendezvous;
         if (rendezvous == null)
         {
-            // Without a rendezvous service the method rests on the mapping alone, whether or not
-            // the probe confirmed it.
-            report.Method = report.RouterMapped ? HostingMethod.PortForwarded : HostingMethod.Blocked;
+            // Without a rendezvous service only a port the probe confirmed is a direct route, whether
+            // the router or the player forwarded it.
+            report.Method = report.Reachable == Reachability.Confirmed ? HostingMethod.PortForwarded : HostingMethod.Blocked;
             report.RendezvousNote = "No rendezvous service is configured, so friends need your address.";
             return report;
         }
@@ -69,7 +69,7 @@ public sealed class HostingSetup
                 out var error))
         {
             report.RendezvousNote = error;
-            report.Method = report.RouterMapped ? HostingMethod.PortForwarded : HostingMethod.Blocked;
+            report.Method = report.Reachable == Reachability.Confirmed ? HostingMethod.PortForwarded : HostingMethod.Blocked;
             return report;
         }
 
@@ -85,8 +85,8 @@ public sealed class HostingSetup
         else
         {
             // This overwrites the PortForwarded set above, so an outside check that fails outranks
-            // a confirmed probe from inside.
-            report.Method = nat.Punchable ? HostingMethod.HolePunch : HostingMethod.Blocked;
+            // a confirmed probe from inside. Carrier-grade NAT cannot be punched, as in DecideMethod.
+            report.Method = nat.Punchable && !report.BehindCarrierNat ? HostingMethod.HolePunch : HostingMethod.Blocked;
         }
 
         // The service's view of the address replaces the router's, since it saw where the

@@ -73,7 +73,10 @@ public sealed class LauncherState
             // Set before Save so the migrated values go to the new location, not back to the
             // legacy file.
             state._path = path;
-            state.Save();
+            // The legacy file is deleted only once the new one is written, so a failed save
+            // loses nothing and the next start moves it again.
+            if (!state.Save())
+                return state;
             try
             {
                 File.Delete(legacyPath);
@@ -107,12 +110,12 @@ public sealed class LauncherState
         }
     }
 
-    public void Save()
+    public bool Save()
     {
         // A state that was not loaded from a path has nowhere to write and saves nothing.
         if (string.IsNullOrEmpty(_path))
         {
-            return;
+            return false;
         }
 
         try
@@ -126,11 +129,13 @@ public sealed class LauncherState
             // Settings are rewritten whole on each save; a crash mid-write can leave a file that
             // the next Load treats as a fresh start.
             File.WriteAllText(_path, JsonSerializer.Serialize(this, new JsonSerializerOptions { WriteIndented = true }));
+            return true;
         }
         catch (Exception error)
         {
             // A player whose settings will not save needs to be able to see why.
             Console.WriteLine("  (could not save settings: " + error.Message + ")");
+            return false;
         }
     }
 

@@ -83,8 +83,9 @@ public sealed class LoginDialog : Form
         });
 
         AcceptButton = _signIn;
-        // A hidden button lets Escape close the dialog without showing a Cancel control.
-        CancelButton = new Button { Visible = false };
+        // A button placed outside the dialog lets Escape close it without showing a Cancel control;
+        // a hidden one can never be clicked, not even by Escape.
+        CancelButton = new Button { Location = new Point(-100, -100), TabStop = false };
         Controls.Add((Button)CancelButton);
     }
 

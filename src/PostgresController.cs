@@ -167,6 +167,8 @@ public sealed class PostgresController
 
         Directory.CreateDirectory(_paths.LogDir);
         string log = Path.Combine(_paths.LogDir, "postgres.log");
+        // pg_ctl appends to the log, so only what this start adds to it can explain its failure.
+        long logStart = File.Exists(log) ? new FileInfo(log).Length : 0;
 
         try
         {
@@ -175,7 +177,7 @@ public sealed class PostgresController
                 TimeSpan.FromMinutes(2));
             if (result.ExitCode != 0)
             {
-                error = $"Could not start the database (exit {result.ExitCode}). {DescribeStartFailure(log)}";
+                error = $"Could not start the database (exit {result.ExitCode}). {DescribeStartFailure(log, logStart)}";
                 return false;
             }
         }
@@ -251,10 +253,19 @@ public sealed class PostgresController
         }
     }
 
-    private string DescribeStartFailure(string logPath)
+    private string DescribeStartFailure(string logPath, long from)
     {
         string log = string.Empty;
-        try { if (File.Exists(logPath)) log = File.ReadAllText(logPath); } catch { }
+        try
+        {
+            if (File.Exists(logPath))
+            {
+                using var stream = File.OpenRead(logPath);
+                stream.Seek(from, SeekOrigin.Begin);
+                log = new StreamReader(stream).ReadToEnd();
+            }
+        }
+        catch { }
 
         // The usual ways this fails on a player's machine, said plainly.
         if (log.Contains("Address already in use", StringComparison.OrdinalIgnoreCase))

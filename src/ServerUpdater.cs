@@ -225,6 +225,9 @@ public sealed class ServerUpdater
             // The Up to date path still records the release and stamps the version, so a manual
             // file copy that already matches the hashes is acknowledged.
             state.LastVersion = manifest.Version;
+            // A release that only drops files still has them removed, before the known set is
+            // replaced.
+            RemoveDropped(state.KnownFiles, manifest);
             // Record the shipped set even when nothing changed, so the list of known
             // files always matches the current release.
             state.KnownFiles = manifest.Files.Select(f => f.Name).ToList();

@@ -18,7 +18,9 @@ public sealed class UpdateState
     [JsonPropertyName("knownFiles")]
     public List<string> KnownFiles { get; set; } = new();
 
+    // Filled in place on load, so the set read from disk keeps its case-insensitive comparer.
     [JsonPropertyName("appliedSql")]
+    [JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
     public HashSet<string> AppliedSql { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 
     public static UpdateState Load(string path)

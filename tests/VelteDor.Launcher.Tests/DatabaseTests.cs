@@ -97,5 +97,11 @@ public sealed class DatabaseTests(DatabaseFixture database)
 
         postgres.Stop();
         Assert.False(postgres.IsRunning());
+
+        // A failed start is explained by what it logged, not by an earlier start's error.
+        File.AppendAllText(Path.Combine(root, "logs", "postgres.log"), "FATAL:  could not bind IPv4 address: Address already in use\n");
+        File.AppendAllText(Path.Combine(root, "data", "pgdata", "postgresql.conf"), "max_connections = many\n");
+        Assert.False(postgres.Start(out error));
+        Assert.Contains("\"max_connections\": \"many\"", error);
     }
 }

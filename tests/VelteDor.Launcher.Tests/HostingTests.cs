@@ -38,6 +38,13 @@ public sealed class HostingTests
             Assert.Equal(report.JoinCode, relaunched.DisplayCode);
 
             Assert.True(hosting.Diagnose(port, serverRunning: false, acceptsOutsideConnections: true).RouterMapped);
+
+            // Without the service, a mapping that the probe could not confirm is no route friends can take.
+            var alone = new HostingSetup().Detect(port, 28555, "Hosting test", serverRunning: true);
+            Assert.True(alone.RouterMapped, alone.RouterNote);
+            Assert.Equal(HostingSetup.Reachability.NotConfirmed, alone.Reachable);
+            Assert.Equal(HostingSetup.HostingMethod.Blocked, alone.Method);
+
             Assert.True(hosting.Close(port, out var note), note);
             Assert.False(Mapped(port));
 

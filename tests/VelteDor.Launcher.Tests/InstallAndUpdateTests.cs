@@ -58,6 +58,13 @@ public sealed class InstallAndUpdateTests
         var again = new ServerUpdater(paths, said.Add, channel.BaseUrl);
         Assert.False(again.TryUpdate());
         Assert.Equal(UpdateOutcome.UpToDate, again.Outcome);
+
+        // A release that only drops a file has nothing to download, and still removes it.
+        channel.Publish("2026.12.14", Package.Where(f => f.Key != "gateway/VelteDor.Gateway").ToDictionary(f => f.Key, f => f.Value));
+        var dropping = new ServerUpdater(paths, said.Add, channel.BaseUrl);
+        Assert.False(dropping.TryUpdate());
+        Assert.Equal(UpdateOutcome.UpToDate, dropping.Outcome);
+        Assert.False(File.Exists(paths.GatewayExe));
     }
 
     [Theory]

@@ -35,6 +35,12 @@ public sealed class RuleTests
         Directory.CreateDirectory(paths.DataDir);
         File.WriteAllText(paths.LegacyStateFile, "{\"gatewayPort\": 9001, \"joinCode\": \"OLD-AB-CD\"}");
 
+        // Where the new file cannot be written, the old one stays for a later start.
+        Support.Run("chmod", $"555 \"{paths.Root}\"");
+        Assert.Equal(9001, LauncherState.Load(paths.LauncherStateFile, paths.LegacyStateFile).GatewayPort);
+        Assert.True(File.Exists(paths.LegacyStateFile));
+        Support.Run("chmod", $"755 \"{paths.Root}\"");
+
         var state = LauncherState.Load(paths.LauncherStateFile, paths.LegacyStateFile);
         Assert.Equal(9001, state.GatewayPort);
         Assert.False(File.Exists(paths.LegacyStateFile));
